@@ -16,7 +16,6 @@ using GALREVAN.FileManagementService.Common;
 using GALREVAN.NodeMng.Business;
 using GALREVAN.Framework.DB;
 using GALREVAN.Framework.Entities;
-using GALREVAN.FileManagementService.Business;
 using GALREVAN.Framework.Entities.Enums;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.DB.Extensions;
@@ -26,7 +25,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using GALREVAN.Framework.Business;
 
 namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
 {
