@@ -123,6 +123,8 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
             queryModel.CurrentPage ??= 1;
             queryModel.PageSize ??= 50;
 
+            ChangeDatabase(applicationId);
+
             var query = BuildQueryExpression(new[] { applicationId }, queryModel);
 
             var sortExpression = BuildSortExpression(queryModel);

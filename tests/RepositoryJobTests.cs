@@ -57,6 +57,19 @@ namespace FlatNodeRepository.Tests
         }
 
         [Fact]
+        public async Task ListIdObjectsAsync_reads_the_database_of_its_own_application()
+        {
+            var other = Guid.NewGuid();
+            var repository = Repository(secondApp: other);
+            var inOther = await repository.SaveAsync(other, Node("Other"), _actor);
+            await SaveThree(repository);
+
+            Assert.Equal(inOther.Id, Assert.Single(await Repository(secondApp: other).ListIdObjectsAsync(other, new FlatNodeQueryModel())).Id);
+            Assert.Equal(3, await repository.CountAllAsync(_app, new FlatNodeQueryModel()));
+            Assert.Equal(new[] { "Other" }, (await repository.ListAllAsync(other, new FlatNodeQueryModel())).Select(x => x.Name));
+        }
+
+        [Fact]
         public async Task ListIdObjectsAsync_pages_ids_with_their_application()
         {
             var repository = Repository();
