@@ -217,6 +217,10 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
 
         protected virtual async Task<IEnumerable<NodeEntity>> ListByIdsWithoutCacheAsync(Guid applicationId, IEnumerable<Guid> nodeIds)
         {
+            // An empty ID list would add no ID filter below, so it gives an empty result here.
+            if (!nodeIds.Any())
+                return new List<NodeEntity>();
+
             ChangeDatabase(applicationId);
 
             // Reuses the general filter with only ListId set, so soft-deleted rows are excluded

@@ -57,6 +57,16 @@ namespace FlatNodeRepository.Tests
         }
 
         [Fact]
+        public async Task ListAllAsync_with_ignoreCache_gives_nothing_when_no_node_matches()
+        {
+            var repository = Repository();
+            await SaveThree(repository);
+
+            Assert.Empty(await repository.ListAllAsync(_app, new FlatNodeQueryModel { Codes = new List<string> { "none" } }, true));
+            Assert.Empty(await repository.ListByIdsAsync(_app, Array.Empty<Guid>(), true));
+        }
+
+        [Fact]
         public async Task ListIdObjectsAsync_reads_the_database_of_its_own_application()
         {
             var other = Guid.NewGuid();
