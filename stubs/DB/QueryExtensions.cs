@@ -39,7 +39,7 @@ namespace GALREVAN.Framework.DB.Extensions
         public static async Task<Pagination<T>> GetPagedOrderAsync<T>(this IQueryable<T> query, int page, int pageSize, string sort)
         {
             var total = await query.CountAsync();
-            var items = await query.ApplySorting(sort).Skip((page - 1) * pageSize).Take(pageSize).ToListAsync();
+            var items = await query.Page(page, pageSize, sort).ToListAsync();
 
             return new Pagination<T> { Items = items, TotalCount = total, Page = page, PageSize = pageSize };
         }
@@ -47,8 +47,12 @@ namespace GALREVAN.Framework.DB.Extensions
         public static async Task<IEnumerable<BaseIdEntity>> ListIdsAsync<T>(this IQueryable<T> query, int page, int pageSize, string sort)
             where T : BaseIdEntity
         {
-            return await query.ApplySorting(sort).Skip((page - 1) * pageSize).Take(pageSize)
+            return await query.Page(page, pageSize, sort)
                 .Select(x => new BaseIdEntity { Id = x.Id, ApplicationId = x.ApplicationId }).ToListAsync();
         }
+
+        /// <summary>Sorts, then takes page <paramref name="page"/> (from 1) of <paramref name="pageSize"/> rows.</summary>
+        private static IQueryable<T> Page<T>(this IQueryable<T> query, int page, int pageSize, string sort) =>
+            query.ApplySorting(sort).Skip((page - 1) * pageSize).Take(pageSize);
     }
 }
