@@ -253,12 +253,12 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
             // committed together.
             foreach (var node in nodes)
             {
-                GetDefaultNodeType(node);
+                node.Type ??= GetDefaultNodeType(node);
 
                 NodeEntity? existed = null;
 
                 // An empty ID marks a new node and gets a fresh Guid. A non-empty ID that matches
-                // no row is inserted under the caller's ID.
+                // no row of this application is inserted under the caller's ID.
                 if (node.Id == Guid.Empty)
                     node.Id = Guid.NewGuid();
                 else
@@ -266,18 +266,19 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
                     // The connection is switched before the lookup because the row must be read
                     // from this application's database.
                     ChangeDatabase(applicationId);
-                    // The lookup uses only the ID, with tracking and no IsDeleted filter. A
-                    // soft-deleted row is therefore updated too, and copying IsDeleted below can
-                    // restore it.
-                    existed = await _dbContext.NodeEntities.Where(x => x.Id == node.Id).FirstOrDefaultAsync();
+                    // The lookup uses the ID within this application, with tracking and no IsDeleted
+                    // filter. A soft-deleted row is therefore updated too, and copying IsDeleted
+                    // below can restore it.
+                    existed = await _dbContext.NodeEntities.Where(x => x.Id == node.Id && x.ApplicationId == applicationId).FirstOrDefaultAsync();
                 }
 
                 // applicationId
                 node.ApplicationId = applicationId;
 
 
-                // Build node code
-                BuildNodeCode(node);
+                // Build node code, except for an update with a null code, which keeps the stored one
+                if (existed is null || node.Code != null)
+                    BuildNodeCode(node);
 
                 // The update copies almost every field from the input, nulls included. ParentId,
                 // Name and Code are the exceptions: they change only when the input supplies a new

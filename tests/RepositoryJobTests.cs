@@ -135,7 +135,7 @@ namespace FlatNodeRepository.Tests
             await repository.SaveAsync(_app, new NodeEntity { Id = inserted.Id, Name = "Renamed", Code = "kept", Description = "new" }, _actor);
             using var db = Context(Default);
             var stored = await db.NodeEntities.SingleAsync(x => x.Id == inserted.Id);
-            Assert.Equal(("Renamed", "kept", "new", (string?)null), (stored.Name, stored.Code, stored.Description, stored.Type));
+            Assert.Equal(("Renamed", "kept", "new", "content-map"), (stored.Name, stored.Code, stored.Description, stored.Type));
         }
 
         [Fact]

@@ -89,8 +89,18 @@ namespace FlatNodeRepository.Tests
             using (var db = Context(Default))
             {
                 var stored = await db.NodeEntities.SingleAsync(x => x.Id == node.Id);
-                Assert.Equal(("Second", "second", newParent, owner, _actor), (stored.Name, stored.Code, stored.ParentId, stored.OwnerId, stored.LastModifiedByUserId));
+                Assert.Equal(("Second", "first", newParent, owner, _actor), (stored.Name, stored.Code, stored.ParentId, stored.OwnerId, stored.LastModifiedByUserId));
             }
+        }
+
+        [Fact]
+        public async Task Save_does_not_take_over_a_node_of_another_application_in_the_same_database()
+        {
+            var node = await Repository().SaveAsync(_app, Node("Mine"), _actor);
+
+            await Assert.ThrowsAsync<DbUpdateException>(() => Repository().SaveAsync(Guid.NewGuid(), new NodeEntity { Id = node.Id, Name = "Theirs" }, _actor));
+
+            Assert.Equal("Mine", (await Repository().FindAsync(_app, node.Id)).Name);
         }
 
         [Fact]
