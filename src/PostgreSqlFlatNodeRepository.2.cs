@@ -72,11 +72,11 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
 
             var sort = string.Empty;
             // An empty sort and "-LastModifiedOnDate" both take this branch, and this branch
-            // orders ascending by LastModifiedOnDate, with an empty sort string passed to the
+            // orders descending by LastModifiedOnDate, with an empty sort string passed to the
             // pager.
             if (string.IsNullOrWhiteSpace(queryModel.Sort) || queryModel.Sort.Equals("-LastModifiedOnDate"))
             {
-                queryExpression = queryExpression.OrderBy(x => x.LastModifiedOnDate);
+                queryExpression = queryExpression.OrderByDescending(x => x.LastModifiedOnDate);
             }
             else
             {
@@ -118,8 +118,7 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
             bool ignoreCache)
         {
             var sortExpression = BuildSortExpression(queryModel);
-            // No database switch is made before this query, so it runs against the database the
-            // context last pointed at.
+            // ListIdObjectsAsync switches to this application's database before its query.
             var idObjs = await ListIdObjectsAsync(applicationId, queryModel);
             var nodes = await ListByIdsAsync(applicationId, idObjs.Select(x => x.Id), ignoreCache);
             // With no sort given, BuildSortExpression uses "-Name".
@@ -130,6 +129,7 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
         {
             // A null or empty applicationId list would drop the application filter, so the single
             // id is always passed in a list here.
+            ChangeDatabase(applicationId);
             var queryExpression  = BuildQueryExpression(new List<Guid> {applicationId}, queryModel);
             return await queryExpression.Select(x => new BaseIdEntity
             {
@@ -211,11 +211,15 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
         }
 
         /// <summary>
-        /// An empty nodeIds list adds no id filter, so every non-deleted record of the application
-        /// is returned.
+        /// An empty nodeIds list would add no id filter, so it gives an empty result here.
         /// </summary>
         protected virtual async Task<IEnumerable<NodeEntity>> ListByIdsWithoutCacheAsync(Guid applicationId, IEnumerable<Guid> nodeIds)
         {
+            if (!nodeIds.Any())
+            {
+                return new List<NodeEntity>();
+            }
+
             ChangeDatabase(applicationId);
             var queryExpression = BuildQueryExpression(
                 new[] {applicationId},
@@ -247,12 +251,12 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
             var updated = new List<NodeEntity>();
             foreach (var node in nodes)
             {
-                // The computed type is never used below; the type cache key is taken from x.Type.
-                var type = GetDefaultNodeType(node);
+                // A node without a type gets the default one.
+                node.Type ??= GetDefaultNodeType(node);
 
                 NodeEntity nodeUpdate = null;
                 // An empty id marks a new record and gets a fresh Guid. Any other id is looked up,
-                // and if no row is found, the node is inserted under that id.
+                // and if no row of this application is found, the node is inserted under that id.
                 if (node.Id == Guid.Empty)
                 {
                     node.Id = Guid.NewGuid();
@@ -260,15 +264,18 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
                 else
                 {
                     ChangeDatabase(applicationId);
-                    // The id lookup has no IsDeleted or ApplicationId filter, so a soft-deleted
-                    // row is found and updated, and the update can restore it through IsDeleted.
-                    nodeUpdate = await _dbContext.NodeEntities.Where(x => x.Id == node.Id).FirstOrDefaultAsync();
+                    // The id lookup has no IsDeleted filter, so a soft-deleted row of this application
+                    // is found and updated, and the update can restore it through IsDeleted.
+                    nodeUpdate = await _dbContext.NodeEntities.Where(x => x.Id == node.Id && x.ApplicationId == applicationId).FirstOrDefaultAsync();
                 }
 
                 node.ApplicationId = applicationId;
                 // Runs before the create/update split, so a blank Code is filled from Name in both
-                // paths.
-                BuildNodeCode(node);
+                // paths; a null Code on update is left as it is and keeps the stored one.
+                if (nodeUpdate == null || node.Code != null)
+                {
+                    BuildNodeCode(node);
+                }
                 if (nodeUpdate == null)
                 {
                     //Create new
@@ -419,6 +426,10 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
             // deleted or missing gives null here.
             var exist = await _dbContext.NodeEntities.FirstOrDefaultAsync(x =>
                 x.Id == nodeId && x.IsDeleted == false && x.ApplicationId == applicationId);
+            if (exist == null)
+            {
+                return null;
+            }
 
             exist.IsDeleted = true;
             _dbContext.NodeEntities.Update(exist);
