@@ -127,9 +127,9 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
 
         public virtual async Task<IEnumerable<BaseIdEntity>> ListIdObjectsAsync(Guid applicationId, FlatNodeQueryModel queryModel)
         {
+            ChangeDatabase(applicationId);
             // A null or empty applicationId list would drop the application filter, so the single
             // id is always passed in a list here.
-            ChangeDatabase(applicationId);
             var queryExpression  = BuildQueryExpression(new List<Guid> {applicationId}, queryModel);
             return await queryExpression.Select(x => new BaseIdEntity
             {
