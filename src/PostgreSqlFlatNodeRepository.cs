@@ -76,12 +76,12 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
 
             var query = BuildQueryExpression(applicationIds, queryModel);
 
-            var sortColumn = BuildSortExpression(queryModel);
+            var sortExpression = BuildSortExpression(queryModel);
 
             // The casts are valid because both values were just given defaults above.
             return await query.GetPagedOrderAsync((int)queryModel.CurrentPage,
                                                 (int)queryModel.PageSize,
-                                                sortColumn);
+                                                sortExpression);
         }
 
 
@@ -111,9 +111,9 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
 
             // IDs whose nodes are no longer found in the cache or the database are simply missing
             // from the result, so a page can come back shorter than the ID page.
-            var nodesQueryable = await ListByIdsAsync(applicationId, ids.Select(x => x.Id), ignoreCache);
+            var nodes = await ListByIdsAsync(applicationId, ids.Select(x => x.Id), ignoreCache);
 
-            return nodesQueryable.AsQueryable().ApplySorting(sortExpression);
+            return nodes.AsQueryable().ApplySorting(sortExpression);
         }
 
         public virtual async Task<IEnumerable<BaseIdEntity>> ListIdObjectsAsync(Guid applicationId, FlatNodeQueryModel queryModel)
@@ -362,7 +362,7 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
                     existed.RelatedFileId = node.RelatedFileId;
                     existed.RelatedObjectIds = node.RelatedObjectIds;
                     existed.RelatedObjsJson = node.RelatedObjsJson;
-                    // worklfow
+                    // workflow
                     existed.WorkflowStatus = node.WorkflowStatus;
                     existed.WorkflowState = node.WorkflowState;
 
@@ -489,24 +489,24 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
         /// </summary>
         public virtual IQueryable<NodeEntity> BuildQueryExpression(IEnumerable<Guid> applicationIds, FlatNodeQueryModel query)
         {
-            IQueryable<NodeEntity> wResult = _dbContext.NodeEntities.Where(n => !n.IsDeleted);
+            IQueryable<NodeEntity> queryExpression = _dbContext.NodeEntities.Where(n => !n.IsDeleted);
 
             // A null or empty application list adds no application filter at all.
             if (applicationIds != null && applicationIds.Any())
             {
-                wResult = wResult.Where(n => applicationIds.Contains(n.ApplicationId));
+                queryExpression = queryExpression.Where(n => applicationIds.Contains(n.ApplicationId));
             }
             if (query.ListId != null && query.ListId.Any())
 
             {
-                wResult = wResult.Where(n => query.ListId.Contains(n.Id));
+                queryExpression = queryExpression.Where(n => query.ListId.Contains(n.Id));
             }
 
             // This single-ID filter is combined with ListId, so setting both returns a node only
             // if its ID is also in the list.
             if (query.Id is not null)
             {
-                wResult = wResult.Where(n => n.Id == query.Id.Value);
+                queryExpression = queryExpression.Where(n => n.Id == query.Id.Value);
             }
 
             if (!string.IsNullOrEmpty(query.FullTextSearch))
@@ -514,7 +514,7 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
                 // Each term matches if it appears in any of the five text columns. For example,
                 // "invoice" finds a node whose Code is "invoice-2" even when its Name does not
                 // contain the word.
-                wResult = wResult.Where(n => n.Name.Contains(query.FullTextSearch) ||
+                queryExpression = queryExpression.Where(n => n.Name.Contains(query.FullTextSearch) ||
                                             n.Code.Contains(query.FullTextSearch) ||
                                             n.Description.Contains(query.FullTextSearch) ||
                                             n.MetadataJson.Contains(query.FullTextSearch) ||
@@ -528,7 +528,7 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
                 // may be found in a different column.
                 foreach (var textSearch in query.ListTextSearch)
                 {
-                    wResult = wResult.Where(n => n.Name.Contains(textSearch) ||
+                    queryExpression = queryExpression.Where(n => n.Name.Contains(textSearch) ||
                                             n.Code.Contains(textSearch) ||
                                             n.Description.Contains(textSearch) ||
                                             n.MetadataJson.Contains(textSearch) ||
@@ -539,27 +539,27 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
 
             if (query.Codes != null && query.Codes.Any())
             {
-                wResult = wResult.Where(n => query.Codes.Contains(n.Code));
+                queryExpression = queryExpression.Where(n => query.Codes.Contains(n.Code));
             }
 
             if (query.Types != null && query.Types.Any())
             {
-                wResult = wResult.Where(n => query.Types.Contains(n.Type));
+                queryExpression = queryExpression.Where(n => query.Types.Contains(n.Type));
             }
 
             if (query.IsPublish is not null)
             {
-                wResult = wResult.Where(n => n.IsPublish == (bool)query.IsPublish);
+                queryExpression = queryExpression.Where(n => n.IsPublish == (bool)query.IsPublish);
 
             }
             if (query.IsSearchable is not null)
             {
-                wResult = wResult.Where(n => n.IsSearchable == (bool)query.IsSearchable!);
+                queryExpression = queryExpression.Where(n => n.IsSearchable == (bool)query.IsSearchable!);
 
             }
             if (query.OwnerId is not null)
             {
-                wResult = wResult.Where(n => n.OwnerId == (Guid)query.OwnerId!);
+                queryExpression = queryExpression.Where(n => n.OwnerId == (Guid)query.OwnerId!);
 
             }
             if (query.StatusList is not null && query.StatusList.Any())
@@ -567,32 +567,32 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
 
                 // The status enums are converted to integers, because the stored Status column is
                 // compared as an int.
-                wResult = wResult.Where(n => query.StatusList.Select(x => (int)x).Contains(n.Status));
+                queryExpression = queryExpression.Where(n => query.StatusList.Select(x => (int)x).Contains(n.Status));
 
             }
             if (query.LastModifiedDateFrom is not null)
             {
 
                 // Date bounds are inclusive on both ends.
-                wResult = wResult.Where(n => n.LastModifiedOnDate >= (DateTime)query.LastModifiedDateFrom);
+                queryExpression = queryExpression.Where(n => n.LastModifiedOnDate >= (DateTime)query.LastModifiedDateFrom);
 
             }
             if (query.LastModifiedDateTo is not null)
             {
 
-                wResult = wResult.Where(n => n.LastModifiedOnDate <= (DateTime)query.LastModifiedDateTo);
+                queryExpression = queryExpression.Where(n => n.LastModifiedOnDate <= (DateTime)query.LastModifiedDateTo);
 
             }
             if (query.CreatedOnDateFrom is not null)
             {
 
-                wResult = wResult.Where(n => n.CreatedOnDate >= (DateTime)query.CreatedOnDateFrom);
+                queryExpression = queryExpression.Where(n => n.CreatedOnDate >= (DateTime)query.CreatedOnDateFrom);
 
             }
             if (query.CreatedOnDateTo is not null)
             {
 
-                wResult = wResult.Where(n => n.CreatedOnDate <= (DateTime)query.CreatedOnDateTo);
+                queryExpression = queryExpression.Where(n => n.CreatedOnDate <= (DateTime)query.CreatedOnDateTo);
 
             }
             if (query.PublishDateFrom is not null)
@@ -601,7 +601,7 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
                 // A node passes the lower publish bound if either its start or its end date is at
                 // or after it. For example, with a bound of 10 May, a node published from 1 May to
                 // 20 May passes on its end date.
-                wResult = wResult.Where(n => n.PublishStartDate >= (DateTime)query.PublishDateFrom
+                queryExpression = queryExpression.Where(n => n.PublishStartDate >= (DateTime)query.PublishDateFrom
                                              || n.PublishEndDate >= (DateTime)query.PublishDateFrom
                                              );
 
@@ -612,7 +612,7 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
                 // By the same rule, a node passes the upper bound if either its start or its end
                 // is at or before it, so both publish bounds together select overlapping windows
                 // loosely.
-                wResult = wResult.Where(n => n.PublishStartDate <= (DateTime)query.PublishDateTo
+                queryExpression = queryExpression.Where(n => n.PublishStartDate <= (DateTime)query.PublishDateTo
                                                 || n.PublishEndDate <= (DateTime)query.PublishDateTo
                                               );
 
@@ -620,10 +620,10 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
 
             if (query.WorkflowState != null && query.WorkflowState.Any())
             {
-                wResult = wResult.Where(n => query.WorkflowState.Contains(n.WorkflowState));
+                queryExpression = queryExpression.Where(n => query.WorkflowState.Contains(n.WorkflowState));
             }
 
-            return wResult;
+            return queryExpression;
         }
 
         /// <summary>
