@@ -143,21 +143,17 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
 
             // On a miss, the loader runs against the database and its result is stored under the
             // per-node key that SaveAsync and DeleteAsync later remove.
-            var res = await _cacheService.GetOrCreate(cacheKey, () => FindWithoutCacheAsync(applicationId, nodeId));
-
-            return res;
+            return await _cacheService.GetOrCreate(cacheKey, () => FindWithoutCacheAsync(applicationId, nodeId));
         }
 
         public async Task<NodeEntity> FindWithoutCacheAsync(Guid applicationId, Guid nodeId)
         {
             ChangeDatabase(applicationId);
 
-           // The query filters by application and skips soft-deleted rows. AsNoTracking keeps the
-           // returned node out of the shared context, so a later SaveAsync with the same ID loads
-           // its own tracked copy.
-           var node = await _dbContext.NodeEntities.AsNoTracking().FirstOrDefaultAsync(x => x.ApplicationId.Equals(applicationId) && x.Id.Equals(nodeId) && !x.IsDeleted);
-
-            return node;
+            // The query filters by application and skips soft-deleted rows. AsNoTracking keeps the
+            // returned node out of the shared context, so a later SaveAsync with the same ID loads
+            // its own tracked copy.
+            return await _dbContext.NodeEntities.AsNoTracking().FirstOrDefaultAsync(x => x.ApplicationId.Equals(applicationId) && x.Id.Equals(nodeId) && !x.IsDeleted);
         }
 
         public virtual async Task<IEnumerable<NodeEntity>> ListByIdsAsync(Guid applicationId, IEnumerable<Guid> nodeIds, bool ignoreCache)
@@ -226,9 +222,7 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
             // Reuses the general filter with only ListId set, so soft-deleted rows are excluded
             // here as well.
             var query = BuildQueryExpression(new[] { applicationId }, new FlatNodeQueryModel { ListId = nodeIds });
-            var nodes = await query.ToListAsync();
-
-            return nodes;
+            return await query.ToListAsync();
         }
 
         public virtual async Task<NodeEntity> SaveAsync(Guid applicationId, NodeEntity node, Guid? actorId)
@@ -549,17 +543,17 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
 
             if (query.IsPublish is not null)
             {
-                queryExpression = queryExpression.Where(n => n.IsPublish == (bool)query.IsPublish);
+                queryExpression = queryExpression.Where(n => n.IsPublish == query.IsPublish);
 
             }
             if (query.IsSearchable is not null)
             {
-                queryExpression = queryExpression.Where(n => n.IsSearchable == (bool)query.IsSearchable!);
+                queryExpression = queryExpression.Where(n => n.IsSearchable == query.IsSearchable);
 
             }
             if (query.OwnerId is not null)
             {
-                queryExpression = queryExpression.Where(n => n.OwnerId == (Guid)query.OwnerId!);
+                queryExpression = queryExpression.Where(n => n.OwnerId == query.OwnerId);
 
             }
             if (query.StatusList is not null && query.StatusList.Any())
@@ -574,25 +568,25 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
             {
 
                 // Date bounds are inclusive on both ends.
-                queryExpression = queryExpression.Where(n => n.LastModifiedOnDate >= (DateTime)query.LastModifiedDateFrom);
+                queryExpression = queryExpression.Where(n => n.LastModifiedOnDate >= query.LastModifiedDateFrom);
 
             }
             if (query.LastModifiedDateTo is not null)
             {
 
-                queryExpression = queryExpression.Where(n => n.LastModifiedOnDate <= (DateTime)query.LastModifiedDateTo);
+                queryExpression = queryExpression.Where(n => n.LastModifiedOnDate <= query.LastModifiedDateTo);
 
             }
             if (query.CreatedOnDateFrom is not null)
             {
 
-                queryExpression = queryExpression.Where(n => n.CreatedOnDate >= (DateTime)query.CreatedOnDateFrom);
+                queryExpression = queryExpression.Where(n => n.CreatedOnDate >= query.CreatedOnDateFrom);
 
             }
             if (query.CreatedOnDateTo is not null)
             {
 
-                queryExpression = queryExpression.Where(n => n.CreatedOnDate <= (DateTime)query.CreatedOnDateTo);
+                queryExpression = queryExpression.Where(n => n.CreatedOnDate <= query.CreatedOnDateTo);
 
             }
             if (query.PublishDateFrom is not null)
@@ -601,8 +595,8 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
                 // A node passes the lower publish bound if either its start or its end date is at
                 // or after it. For example, with a bound of 10 May, a node published from 1 May to
                 // 20 May passes on its end date.
-                queryExpression = queryExpression.Where(n => n.PublishStartDate >= (DateTime)query.PublishDateFrom
-                                             || n.PublishEndDate >= (DateTime)query.PublishDateFrom
+                queryExpression = queryExpression.Where(n => n.PublishStartDate >= query.PublishDateFrom
+                                             || n.PublishEndDate >= query.PublishDateFrom
                                              );
 
             }
@@ -612,8 +606,8 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
                 // By the same rule, a node passes the upper bound if either its start or its end
                 // is at or before it, so both publish bounds together select overlapping windows
                 // loosely.
-                queryExpression = queryExpression.Where(n => n.PublishStartDate <= (DateTime)query.PublishDateTo
-                                                || n.PublishEndDate <= (DateTime)query.PublishDateTo
+                queryExpression = queryExpression.Where(n => n.PublishStartDate <= query.PublishDateTo
+                                                || n.PublishEndDate <= query.PublishDateTo
                                               );
 
             }
@@ -650,9 +644,7 @@ namespace GALREVAN.FlatNodeMng.BusinessPostgreSql
 
         protected virtual string GetDefaultNodeType(NodeEntity node)
         {
-            var res = "content-map";
-
-            return res;
+            return "content-map";
         }
 
         /// <summary>
